@@ -29,11 +29,11 @@ async Task Serve(TcpClient client) {
         using var tls = new SslStream(proxy); await tls.AuthenticateAsServerAsync(certificate);
         var head = (await ReadHead(tls)).Split("\r\n"); var line = head[0].Split(' ');
         var length = head.Where(header => header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)).Select(header => int.Parse(header[15..])).FirstOrDefault();
-        var body = new byte[length]; await tls.ReadExactlyAsync(body);
+        var body = new byte[length]; await tls.ReadExactlyAsync(body); var scan = Encoding.UTF8.GetString(body);
         var (code, answer) = (line[0], line[1]) switch {
-            ("POST", "/api/scans") when Valid(Encoding.UTF8.GetString(body)) => (200, JsonSerializer.Serialize(new { url = $"https://{Site}/r/{Add(Encoding.UTF8.GetString(body))}" })),
+            ("POST", "/api/scans") when Valid(scan) => (200, JsonSerializer.Serialize(new { url = $"https://{Site}/r/{Add(scan)}" })),
             ("POST", "/api/scans") => (400, "{}"),
-            ("GET", var path) when path.StartsWith("/r/") && scans.TryGetValue(path[3..], out var scan) => (200, scan),
+            ("GET", var path) when path.StartsWith("/r/") && scans.TryGetValue(path[3..], out var stored) => (200, stored),
             _ => (404, "{}") };
         Console.WriteLine($"{head[0]} -> {code}");
         var bytes = Encoding.UTF8.GetBytes(answer);
