@@ -59,9 +59,9 @@ sealed class Scanner : Form {
         status.ForeColor = Muted; status.Margin = new Padding(3, 9, 3, 0); layout.Controls.Add(status);
         // Label wrap width is the table width minus its padding and a 12 px margin, never below
         // 160; the hint is 24 px narrower to match its left indent.
-        Action wrap = () => { int text = Math.Max(160, layout.ClientSize.Width - layout.Padding.Horizontal - 12);
-            foreach (var label in new[] { title, subtitle, status }) label.MaximumSize = new Size(text, 0);
-            hint.MaximumSize = new Size(Math.Max(140, text - 24), 0); };
+        Action wrap = () => { int width = Math.Max(160, layout.ClientSize.Width - layout.Padding.Horizontal - 12);
+            foreach (var label in new[] { title, subtitle, status }) label.MaximumSize = new Size(width, 0);
+            hint.MaximumSize = new Size(Math.Max(140, width - 24), 0); };
         layout.SizeChanged += (sender, args) => wrap(); Shown += (sender, args) => wrap();
         AcceptButton = action; action.Click += StartCheck;
     }
